@@ -2079,7 +2079,7 @@ namespace ObvoNex
 
             if (benyttSpesifiktStylesheet)
             {
-                xslFil = ConfigurationManager.AppSettings["xslBenyttEgendefinert"].ToString();
+                xslFil = ConfigurationManager.AppSettings["xslEgendefinertFil"].ToString();
             }
 
             try
@@ -2721,7 +2721,7 @@ namespace ObvoNex
                 // ';' is the field separator in the SMS file, so it is removed from the message
                 // text.
                 melding = melding.Replace(";", string.Empty);
-                telefonNummerListe.Replace(";", string.Empty);
+                telefonNummerListe = telefonNummerListe.Replace(";", string.Empty);
                 // The numbers are split on commas. Repeated numbers get only one line each.
                 List<string> tlfListe = telefonNummerListe.Split(',').ToList();
                 List<string> allerede = new List<string>();
