@@ -1024,7 +1024,7 @@ namespace ObvoNex
 
             string str1 = Regex.Replace(filenavn, reStrMedInvalidFileCharacters, "_");
 
-            string reStrMedExtraCharacters = String.Format(@"([{0}]*\.+$)|([{0}]+)", ", æøåÆØÅäÄöÖ{}[]"); //some_file.name
+            string reStrMedExtraCharacters = String.Format(@"([{0}]*\.+$)|([{0}]+)", ", æøåÆØÅäÄöÖ{}[\\]"); //some_file.name
             string str2 = Regex.Replace(str1, reStrMedExtraCharacters, "_");
 
             while (str2.EndsWith(" ") || str2.EndsWith("."))

@@ -24,7 +24,6 @@ namespace ObvoNex.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
         [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,14330;Initial Catalog=Info;User ID=obvonex;Password=obvonex;Encrypt=False")]
         public string DbConnectionString {
             get {
@@ -34,7 +33,6 @@ namespace ObvoNex.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
         [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,14330;Initial Catalog=Postmottak2;User ID=obvonex;Password=obvonex;Encrypt=False")]
         public string DbConnectionStringPostmottak2 {
             get {
@@ -44,7 +42,6 @@ namespace ObvoNex.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
         [global::System.Configuration.DefaultSettingValueAttribute("Data Source=127.0.0.1,14330;Initial Catalog=BRILATORLogg;User ID=obvonex;Password=obvonex;Encrypt=False")]
         public string DbConnectionStringBRILATORLogg {
             get {

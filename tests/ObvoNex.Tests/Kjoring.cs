@@ -5,8 +5,8 @@ using System.IO;
 namespace ObvoNex.Tests
 {
     /// <summary>
-    /// Én kjøring av ObvoNex.exe under mono, i en egen arbeidskatalog med egen TEMP og egne
-    /// utkataloger (App.config peker på ut\... relativt til arbeidskatalogen).
+    /// Én kjøring av ObvoNex.exe under mono, i en egen arbeidskatalog med egen TEMP, en egen kopi
+    /// av programmet og en konfigurasjon der utkatalogene og databaseporten er testens egne.
     /// </summary>
     class Kjoring
     {
@@ -18,12 +18,22 @@ namespace ObvoNex.Tests
         public string Utskrift { get; private set; }
         public int Avslutningskode { get; private set; }
 
-        public Kjoring()
+        public static readonly string Konfigurasjon = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+
+        public Kjoring(int port = 14330)
         {
-            string konfigurasjon = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            ExeKatalog = Path.Combine(RepoRot, "src", "bin", konfigurasjon, "net48");
             foreach (string k in new[] { "temp", "ut/xml", "ut/sms", "ut/epost", "ut/epostUt" })
                 Directory.CreateDirectory(Path.Combine(Katalog, k));
+            string bygget = Path.Combine(RepoRot, "src", "bin", Konfigurasjon, "net48");
+            ExeKatalog = Path.Combine(Katalog, "bin");
+            foreach (string f in Directory.GetFiles(bygget, "*", SearchOption.AllDirectories))
+            {
+                string mål = Path.Combine(ExeKatalog, Path.GetRelativePath(bygget, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(mål));
+                File.Copy(f, mål);
+            }
+            string konfig = Path.Combine(ExeKatalog, "ObvoNex.exe.config");
+            File.WriteAllText(konfig, File.ReadAllText(konfig).Replace("/tmp/obvonex/", Katalog + "/").Replace("127.0.0.1,14330;", "127.0.0.1," + port + ";"));
         }
 
         public string SkrivFil(string navn, string innhold)
