@@ -116,6 +116,18 @@ namespace ObvoNex.Tests
             Assert.Equal(("brilator:Pasient", "brilator:Pasient.pasientNr='3'", "3", "kjonn"), ((string)f.Attribute("xmlElement"), (string)f.Attribute("kjennetegn"), (string)f.Attribute("pasientNr"), (string)f.Attribute("attributtnavnForKodeVerdiRelatertFeilmelding")));
         }
 
+        [Fact]
+        public void EgendefinertStylesheetBrukesNaarDetErSlaattPaa()
+        {
+            var k = new Kjoring();
+            k.SettInnstilling("xslBenyttEgendefinert", "true");
+            k.SettInnstilling("xslEgendefinertFil", Path.Combine(k.Katalog, k.SkrivFil("egen.xsl", """<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform"><xsl:template match="/"><p>egen</p></xsl:template></xsl:stylesheet>""")));
+            File.Copy(Path.Combine(Kjoring.RepoRot, "eksempler", "melding_57_0_1_ord.xml"), Path.Combine(k.Katalog, "melding.xml"));
+            k.Kjør("melding.xml", k.Utfilsti);
+
+            Assert.Contains("<p>egen</p>", File.ReadAllText(Path.Combine(k.Temp, "skjemavalidering", "VAL_(ORD)_melding.xml.html")));
+        }
+
         [Theory]
         [InlineData("<Melding versjon=\"57.0.1\" xmlns=\"http://www.brilator.no/xmlstds/57_0_1_ord\" />", "finnes/ikke/", "FEIL: utfilsti \"finnes/ikke/\" finnes ikke", 0)]
         [InlineData("<Melding><Institusjon institusjonID=\"1\" /></Melding>", null, "Versjon og namespace angivelse ikke funnet", 0)]

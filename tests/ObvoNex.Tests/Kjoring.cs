@@ -36,6 +36,12 @@ namespace ObvoNex.Tests
             File.WriteAllText(konfig, File.ReadAllText(konfig).Replace("/tmp/obvonex/", Katalog + "/").Replace("127.0.0.1,14330;", "127.0.0.1," + port + ";"));
         }
 
+        public void SettInnstilling(string nøkkel, string verdi)
+        {
+            string konfig = Path.Combine(ExeKatalog, "ObvoNex.exe.config");
+            File.WriteAllText(konfig, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(konfig), "(key=\"" + nøkkel + "\" value=\")[^\"]*", "${1}" + verdi));
+        }
+
         public string SkrivFil(string navn, string innhold)
         {
             File.WriteAllText(Path.Combine(Katalog, navn), innhold);
