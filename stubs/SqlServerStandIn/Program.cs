@@ -220,7 +220,6 @@ class Økt
                     {
                         r.U32(); r.U16();
                         var k = r.TypeInfo();
-                        if (k.Type is 0x22 or 0x23 or 0x63) for (int deler = r.U8(); deler > 0; deler--) r.Uni(r.U16());
                         k.Navn = r.BVar();
                         kols.Add(k);
                     }

@@ -1,7 +1,6 @@
 // Stand-in for SQL Server, used on machines without one.
 // Reading and writing the TDS 7.4 byte formats (MS-TDS): column types, values and tokens.
 using System.Globalization;
-using System.Numerics;
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -15,9 +14,7 @@ class Kol
     public byte Prec, Scale;
     public bool Null = true, Ident;
     public byte[] Koll;
-    public bool Plp => Len == 0xFFFF && Type is 0xA5 or 0xA7 or 0xAD or 0xAF or 0xE7 or 0xEF;
-    public bool TegnType => Type is 0xA7 or 0xAF or 0x23;
-    public bool UniType => Type is 0xE7 or 0xEF or 0x63;
+    public bool Plp => Len == 0xFFFF && Type is 0xA5 or 0xA7 or 0xE7;
 
     // SQL_Latin1_General_CP1_CI_AS: LCID 0x0409, CI/KI/WI, sort id 52 (code page 1252).
     public static readonly byte[] StdKoll = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
@@ -43,11 +40,9 @@ class Les
     public string Uni(int tegn) => Encoding.Unicode.GetString(Bytes(tegn * 2));
     public string BVar() => Uni(U8());
 
-    static int FastLen(byte t) => t switch
-    {
-        0x1F => 0, 0x30 or 0x32 => 1, 0x34 => 2, 0x38 or 0x3A or 0x3B or 0x7A => 4,
-        0x3C or 0x3D or 0x3E or 0x7F => 8, _ => -1
-    };
+    // The types the program sends: int, bit, datetime2, varbinary, varchar and nvarchar; a bulk
+    // load sends NOT NULL bit, int and bigint columns as the fixed-length types.
+    static int FastLen(byte t) => t switch { 0x32 => 1, 0x38 => 4, 0x7F => 8, _ => -1 };
 
     public Kol TypeInfo()
     {
@@ -56,34 +51,25 @@ class Les
         if (fast >= 0) { k.Len = fast; return k; }
         switch (k.Type)
         {
-            case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: k.Len = U8(); break;
-            case 0x6A: case 0x6C: k.Len = U8(); k.Prec = U8(); k.Scale = U8(); break;
-            case 0x28: break;
-            case 0x29: case 0x2A: case 0x2B: k.Scale = U8(); break;
-            case 0xA5: case 0xAD: k.Len = U16(); break;
-            case 0xA7: case 0xAF: case 0xE7: case 0xEF: k.Len = U16(); k.Koll = Bytes(5); break;
-            case 0x22: k.Len = (int)U32(); break;
-            case 0x23: case 0x63: k.Len = (int)U32(); k.Koll = Bytes(5); break;
+            case 0x26: case 0x68: k.Len = U8(); break;
+            case 0x2A: k.Scale = U8(); break;
+            case 0xA5: k.Len = U16(); break;
+            case 0xA7: case 0xE7: k.Len = U16(); k.Koll = Bytes(5); break;
             default: throw new NotSupportedException($"TDS-typen 0x{k.Type:X2} støttes ikke av stand-in-serveren");
         }
         return k;
     }
 
-    // Reads one value in the format of k; gives DBNull, long, double, string or byte[].
+    // Reads one value in the format of k; gives DBNull, long, string or byte[].
     public object Verdi(Kol k)
     {
         int fast = FastLen(k.Type);
-        if (fast >= 0) return fast == 0 ? DBNull.Value : Tolk(k, Bytes(fast));
-        if (k.Type is 0xA5 or 0xA7 or 0xAD or 0xAF or 0xE7 or 0xEF)
+        if (fast >= 0) return Tolk(k, Bytes(fast));
+        if (k.Type is 0xA5 or 0xA7 or 0xE7)
         {
             if (k.Plp) return LesPlp(k);
             int n = U16();
             return n == 0xFFFF ? DBNull.Value : Tolk(k, Bytes(n));
-        }
-        if (k.Type is 0x22 or 0x23 or 0x63)
-        {
-            uint n = U32();
-            return n == 0xFFFFFFFF ? DBNull.Value : Tolk(k, Bytes((int)n));
         }
         int len = U8();
         return len == 0 ? DBNull.Value : Tolk(k, Bytes(len));
@@ -97,46 +83,23 @@ class Les
         return Tolk(k, ms.ToArray());
     }
 
-    static readonly DateTime Dag1 = new DateTime(1, 1, 1), Dag1900 = new DateTime(1900, 1, 1);
-
     static long Tall(byte[] d, int fra, int n) { long v = 0; for (int i = n - 1; i >= 0; i--) v = (v << 8) | d[fra + i]; return v; }
 
     public static string Iso(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
 
     static object Tolk(Kol k, byte[] d)
     {
-        if (k.UniType) return Encoding.Unicode.GetString(d);
-        if (k.TegnType) return Kol.Ansi.GetString(d);
         switch (k.Type)
         {
-            case 0xA5: case 0xAD: case 0x22: return d;
+            case 0xE7: return Encoding.Unicode.GetString(d);
+            case 0xA7: return Kol.Ansi.GetString(d);
+            case 0xA5: return d;
             case 0x32: case 0x68: return d[0] != 0 ? 1L : 0L;
-            case 0x30: case 0x34: case 0x38: case 0x7F: case 0x26:
-                return d.Length switch { 1 => (long)d[0], 2 => (long)BitConverter.ToInt16(d), 4 => (long)BitConverter.ToInt32(d), _ => BitConverter.ToInt64(d) };
-            case 0x3B: case 0x3E: case 0x6D: return d.Length == 4 ? (double)BitConverter.ToSingle(d) : BitConverter.ToDouble(d);
-            case 0x3C: case 0x7A: case 0x6E:
-                return d.Length == 4 ? BitConverter.ToInt32(d) / 10000.0 : (((long)BitConverter.ToInt32(d) << 32) | BitConverter.ToUInt32(d, 4)) / 10000.0;
-            case 0x3A: case 0x3D: case 0x6F:
-                return Iso(d.Length == 4 ? Dag1900.AddDays(BitConverter.ToUInt16(d)).AddMinutes(BitConverter.ToUInt16(d, 2))
-                                         : Dag1900.AddDays(BitConverter.ToInt32(d)).AddMilliseconds(BitConverter.ToUInt32(d, 4) * 10 / 3.0));
-            case 0x24: return new Guid(d).ToString();
-            case 0x28: return Dag1.AddDays(Tall(d, 0, 3)).ToString("yyyy-MM-dd");
-            case 0x29: case 0x2A: case 0x2B:
-                {
-                    int tid = k.Type == 0x29 ? d.Length : k.Type == 0x2A ? d.Length - 3 : d.Length - 5;
-                    long ticks = Tall(d, 0, tid) * (long)Math.Pow(10, 7 - k.Scale);
-                    if (k.Type == 0x29) return new DateTime(ticks).ToString("HH:mm:ss.fffffff");
-                    var t = Dag1.AddDays(Tall(d, tid, 3)).AddTicks(ticks);
-                    return k.Type == 0x2A ? Iso(t) : Iso(t.AddMinutes(BitConverter.ToInt16(d, tid + 3))) + " +00:00";
-                }
-            case 0x6A: case 0x6C:
-                {
-                    var mag = new BigInteger(d.AsSpan(1), isUnsigned: true);
-                    double v = (double)mag / Math.Pow(10, k.Scale);
-                    return d[0] == 1 ? v : -v;
-                }
+            case 0x38: case 0x7F: case 0x26: return d.Length == 4 ? (long)BitConverter.ToInt32(d) : BitConverter.ToInt64(d);
+            default: // 0x2A datetime2: time in 10^-scale seconds, then days since 0001-01-01
+                long ticks = Tall(d, 0, d.Length - 3) * (long)Math.Pow(10, 7 - k.Scale);
+                return Iso(new DateTime(1, 1, 1).AddDays(Tall(d, d.Length - 3, 3)).AddTicks(ticks));
         }
-        throw new NotSupportedException($"TDS-typen 0x{k.Type:X2} støttes ikke");
     }
 }
 

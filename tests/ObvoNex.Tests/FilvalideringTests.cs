@@ -91,9 +91,9 @@ namespace ObvoNex.Tests
             k.Kjør("hode.xml", k.Utfilsti);
 
             Assert.Contains("Meldingsfilen har hodemelding", k.Utskrift);
-            var m = XDocument.Load(Path.Combine(k.Utfilsti, "VAL__hode.xml")).Root.Element(R + "metadata");
-            Assert.Equal("1", (string)m.Attribute("antallValideringsfeilIgnorert_ihhtOvrigeParameterSettinger"));
-            var f = Feilmeldinger(XDocument.Load(Path.Combine(k.Utfilsti, "VAL__hode.xml")));
+            var resultat = XDocument.Load(Path.Combine(k.Utfilsti, "VAL__hode.xml"));
+            Assert.Equal("1", (string)resultat.Root.Element(R + "metadata").Attribute("antallValideringsfeilIgnorert_ihhtOvrigeParameterSettinger"));
+            var f = Feilmeldinger(resultat);
             Assert.Equal("Episode.episodeID='E7'", (string)Assert.Single(f).Attribute("kjennetegn"));
         }
 

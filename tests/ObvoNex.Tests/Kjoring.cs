@@ -15,6 +15,7 @@ namespace ObvoNex.Tests
         public string ExeKatalog;
         public string Utfilsti => Path.Combine(Katalog, "ut", "xml") + "/";
         public string Temp => Path.Combine(Katalog, "temp");
+        string Konfig => Path.Combine(ExeKatalog, "ObvoNex.exe.config");
         public string Utskrift { get; private set; }
         public int Avslutningskode { get; private set; }
 
@@ -32,14 +33,12 @@ namespace ObvoNex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(mål));
                 File.Copy(f, mål);
             }
-            string konfig = Path.Combine(ExeKatalog, "ObvoNex.exe.config");
-            File.WriteAllText(konfig, File.ReadAllText(konfig).Replace("/tmp/obvonex/", Katalog + "/").Replace("127.0.0.1,14330;", "127.0.0.1," + port + ";"));
+            File.WriteAllText(Konfig, File.ReadAllText(Konfig).Replace("/tmp/obvonex/", Katalog + "/").Replace("127.0.0.1,14330;", "127.0.0.1," + port + ";"));
         }
 
         public void SettInnstilling(string nøkkel, string verdi)
         {
-            string konfig = Path.Combine(ExeKatalog, "ObvoNex.exe.config");
-            File.WriteAllText(konfig, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(konfig), "(key=\"" + nøkkel + "\" value=\")[^\"]*", "${1}" + verdi));
+            File.WriteAllText(Konfig, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(Konfig), "(key=\"" + nøkkel + "\" value=\")[^\"]*", "${1}" + verdi));
         }
 
         public string SkrivFil(string navn, string innhold)
