@@ -38,10 +38,10 @@ namespace ObvoNex
              "\"54_0_1\", \"54_0_1_ord\",\"54_0_1_pak\",\"54_0_1_pre\",\"54_0_1_rad\",\"54_0_1_sbs\",\"54_0_1_ska\",\"54_0_1_str\",\"54_0_1_vtk\"," +
              "\"55_0_1\", \"55_0_1_ord\",\"55_0_1_pak\",\"55_0_1_pre\",\"55_0_1_rad\",\"55_0_1_sbs\",\"55_0_1_ska\",\"55_0_1_str\",\"55_0_1_vtk\",\"55_0_1_ext\"," +
              // XSD-location path angivelsen for versjon 5.6.1 og senere av skjemaene er differensiert, ikke rot men v5601, v5701 osv. foran melding-navn: v5601\\XPR(sis).xsd
-             "\"56_0_1_err\",\"56_0_1_ext\",\"56_0_1_gtt\",\"56_0_1_hst\",\"56_0_1_ide\",\"56_0_1_kpp\", \"56_0_1_ord\",\"56_0_1_pak\",\"56_0_1_pre\",\"56_0_1_raa\",\"56_0_1_rad\",\"56_0_1_sbs\",\"56_0_1_ska\",\"56_0_1_str\",\"56_0_1_vtk\"," +
-             "\"57_0_1_err\",\"57_0_1_ext\",\"57_0_1_gtt\",\"57_0_1_hst\",\"57_0_1_ide\",\"57_0_1_kpp\", \"57_0_1_ord\",\"57_0_1_pak\",\"57_0_1_pre\",\"57_0_1_raa\",\"57_0_1_rad\",\"57_0_1_sbs\",\"57_0_1_ska\",\"57_0_1_str\",\"57_0_1_vtk\"," +
-             "\"57_1_1_err\",\"57_1_1_ext\",\"57_1_1_gtt\",\"57_1_1_hst\",\"57_1_1_ide\",\"57_1_1_kpp\", \"57_1_1_ord\",\"57_1_1_pak\",\"57_1_1_pre\",\"57_1_1_raa\",\"57_1_1_rad\",\"57_1_1_sbs\",\"57_1_1_ska\",\"57_1_1_str\",\"57_1_1_vtk\"," +
-             "\"58_0_1_err\",\"58_0_1_ext\",\"58_0_1_gtt\",\"58_0_1_ide\",\"58_0_1_kpp\", \"58_0_1_ord\",\"58_0_1_pak\",\"58_0_1_pre\",\"58_0_1_raa\",\"58_0_1_rad\",\"58_0_1_sbs\",\"58_0_1_ska\",\"58_0_1_str\",\"58_0_1_vtk\""
+             "\"56_0_1_err\",\"56_0_1_ext\",\"56_0_1_gtt\",\"56_0_1_hst\",\"56_0_1_ide\",\"56_0_1_kpp\", \"56_0_1_ord\",\"56_0_1_pak\",\"56_0_1_pre\",\"56_0_1_raa\",\"56_0_1_rad\",\"56_0_1_sbs\",\"56_0_1_sis\",\"56_0_1_ska\",\"56_0_1_str\",\"56_0_1_vtk\"," +
+             "\"57_0_1_err\",\"57_0_1_ext\",\"57_0_1_gtt\",\"57_0_1_hst\",\"57_0_1_ide\",\"57_0_1_kpp\", \"57_0_1_ord\",\"57_0_1_pak\",\"57_0_1_pre\",\"57_0_1_raa\",\"57_0_1_rad\",\"57_0_1_sbs\",\"57_0_1_sis\",\"57_0_1_ska\",\"57_0_1_str\",\"57_0_1_vtk\"," +
+             "\"57_1_1_err\",\"57_1_1_ext\",\"57_1_1_gtt\",\"57_1_1_hst\",\"57_1_1_ide\",\"57_1_1_kpp\", \"57_1_1_ord\",\"57_1_1_pak\",\"57_1_1_pre\",\"57_1_1_raa\",\"57_1_1_rad\",\"57_1_1_sbs\",\"57_1_1_sis\",\"57_1_1_ska\",\"57_1_1_str\",\"57_1_1_vtk\"," +
+             "\"58_0_1_err\",\"58_0_1_ext\",\"58_0_1_gtt\",\"58_0_1_ide\",\"58_0_1_kpp\", \"58_0_1_ord\",\"58_0_1_pak\",\"58_0_1_pre\",\"58_0_1_raa\",\"58_0_1_rad\",\"58_0_1_sbs\",\"58_0_1_sis\",\"58_0_1_ska\",\"58_0_1_str\",\"58_0_1_vtk\""
             ;
 
         /// <summary>
@@ -283,10 +283,11 @@ namespace ObvoNex
                 string kontaktpersontyperStr;
 
 
+                // Mangler sluttbackslash i utfilparameteren?
+                if (!utfilsti.EndsWith("\\")) utfilsti += "\\";
+
                 if (NPRMODE) // Man har kjørt programmet med forsendelseId som input-parameter
                 {
-                    // Mangler sluttbackslash i utfilparameteren?
-                    if (!utfilsti.EndsWith("\\")) utfilsti += "\\";
                     // Results are filed per month. For example a run in March 2024 writes into
                     // "<utfilsti>2024-03\".
                     string ekstraSti = DateTime.Now.Year.ToString() + "-" + DateTime.Now.Month.ToString("D2");
@@ -777,6 +778,11 @@ namespace ObvoNex
                         codingSchemeGyldighetsAar = 2024;
                         meldingstypeAkronym = "(EXT)";
                         break;
+                    case "58_0_1_gtt":
+                        strXmlSkjemaAKA_XsdFilePath = setting_xsdfilSti + "v5801\\" + "XPR(gtt).xsd";
+                        codingSchemeGyldighetsAar = 2024;
+                        meldingstypeAkronym = "(GTT)";
+                        break;
                     case "58_0_1_ide":
                         strXmlSkjemaAKA_XsdFilePath = setting_xsdfilSti + "v5801\\" + "XPR(ide).xsd";
                         codingSchemeGyldighetsAar = 2024;
@@ -921,7 +927,7 @@ namespace ObvoNex
                 // on to produce result files.
                 if (antallXmlElementerLest == 0 && NPRMODE) LagreKjøringUnntaksfeilIDatabase(xmlValideringId, "Ingen XML-elementer funnet!");
                 // PRE message types are exempt because they may lack Objektholder elements.
-                if (antallObjektholderElementer == 0 && NPRMODE && !meldingstypeAkronym.Contains("PRE")) LagreKjøringUnntaksfeilIDatabase(xmlValideringId, "Ingen objektholder-elementer funnet!");
+                if (antallObjektholderElementer == 0 && NPRMODE && !namespaceKortAngivelse.EndsWith("_pre")) LagreKjøringUnntaksfeilIDatabase(xmlValideringId, "Ingen objektholder-elementer funnet!");
 
                 // Sette opp filnavn for resultatfilene:
                 if (NPRMODE)
@@ -2152,7 +2158,7 @@ namespace ObvoNex
 
         /// <summary>
         /// Creates a new zip with the given files at its root. A non-blank password is set before
-        /// the files are added, so it applies to all of them.
+        /// the files are added, so it applies to all of them, with AES-256 encryption.
         /// </summary>
         private static string OpprettZip(string zipFilSti, string[] kildeFiler, string passord = null)
         {
@@ -2162,6 +2168,7 @@ namespace ObvoNex
                 if (!(string.IsNullOrWhiteSpace(passord)))
                 {
                     zipFil.Password = passord;
+                    zipFil.Encryption = EncryptionAlgorithm.WinZipAes256;
                 }
                 foreach (string file in kildeFiler)
                 {
@@ -2186,6 +2193,7 @@ namespace ObvoNex
                 if (!(string.IsNullOrWhiteSpace(passord)))
                 {
                     zip.Password = passord;
+                    zip.Encryption = EncryptionAlgorithm.WinZipAes256;
                 }
 
                 foreach (string file in kildeFiler)
@@ -2642,9 +2650,8 @@ namespace ObvoNex
             // Bestille utsendelse av resultatfilen via meldingstjener om aktuelt i henhold til applikasjonsinnstillingene:
             if (paramReturnerResultatXmlFilViaMeldingstjener == "true" && NPRMODE && meldingsfil_hodemeldingId > 0)
             {
-                // The delivery-type list is matched as a substring of the config text. An id of 9
-                // therefore also matches a list that contains 19.
-                if (paramLeveransetyperSomSkalReturneresViaMeldingstjener.Contains(meldingsfil_leveransetypeId.ToString()) && DEBUGMODE == false)
+                // The delivery-type list is comma-separated, and the id must equal one of its entries.
+                if (paramLeveransetyperSomSkalReturneresViaMeldingstjener.Split(',').Contains(meldingsfil_leveransetypeId.ToString()) && DEBUGMODE == false)
                 {
                     // Delivery type 9 always gets the result. Other delivery types get it only
                     // when there are errors that are not code-value errors.
@@ -2811,9 +2818,9 @@ namespace ObvoNex
                     // Dersom meldingen med skjemavalideringsresultat skal postlegges med det samme:
                     if (NPRMODE)
                     {
-                        // Uses the same delivery-type substring match and the same type-9 or
+                        // Uses the same delivery-type list match and the same type-9 or
                         // non-code-error condition as the return order through the message server.
-                        if (paramLeveransetyperSomSkalReturneresViaEpostMedDetSamme.Contains(meldingsfil_leveransetypeId.ToString()) && DEBUGMODE == false)
+                        if (paramLeveransetyperSomSkalReturneresViaEpostMedDetSamme.Split(',').Contains(meldingsfil_leveransetypeId.ToString()) && DEBUGMODE == false)
                         {
                             if (meldingsfil_leveransetypeId == 9 || antallIkkeKodeverdiRelaterteFeil > 0)
                             {
@@ -3206,7 +3213,7 @@ namespace ObvoNex
                     aktuellAttrNavn = "tiltakID";
                     break;
                 case "TiltakBehandling":
-                    aktuellAttrNavn = "null";
+                    aktuellAttrNavn = null;
                     break;
                 case "Tjeneste":
                     aktuellAttrNavn = "startDatoTid";

@@ -30,7 +30,8 @@ namespace ObvoNex.Tests
         {
             var k = new Kjoring();
             File.Copy(Path.Combine(Kjoring.RepoRot, "eksempler", "melding_57_0_1_ord.xml"), Path.Combine(k.Katalog, "melding.xml"));
-            k.Kjør("melding.xml", k.Utfilsti);
+            // Utfilstien uten skråstrek til slutt: resultatene skal likevel legges i katalogen
+            k.Kjør("melding.xml", k.Utfilsti.TrimEnd('/'));
 
             Assert.Equal(0, k.Avslutningskode);
             Assert.Contains("antall skjemavalideringsfeil: 3", k.Utskrift);
@@ -114,6 +115,17 @@ namespace ObvoNex.Tests
             Assert.Equal("1", (string)resultat.Root.Element(R + "metadata").Attribute("antallObjektholderElementer"));
             var f = Assert.Single(Feilmeldinger(resultat));
             Assert.Equal(("brilator:Pasient", "brilator:Pasient.pasientNr='3'", "3", "kjonn"), ((string)f.Attribute("xmlElement"), (string)f.Attribute("kjennetegn"), (string)f.Attribute("pasientNr"), (string)f.Attribute("attributtnavnForKodeVerdiRelatertFeilmelding")));
+        }
+
+        [Fact]
+        public void SisMeldingValideresMotSittSkjema()
+        {
+            var k = new Kjoring();
+            k.SkrivFil("sis.xml", File.ReadAllText(Path.Combine(Kjoring.RepoRot, "eksempler", "melding_57_0_1_ord.xml")).Replace("57_0_1_ord", "57_0_1_sis"));
+            k.Kjør("sis.xml", k.Utfilsti);
+
+            Assert.Contains("XPR(sis).xsd", k.Utskrift);
+            Assert.Equal(3, Feilmeldinger(XDocument.Load(Path.Combine(k.Utfilsti, "VAL_(SIS)_sis.xml"))).Length);
         }
 
         [Fact]

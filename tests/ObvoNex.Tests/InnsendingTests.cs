@@ -59,6 +59,7 @@ namespace ObvoNex.Tests
 
             using var zip = ZipFile.Read(Path.Combine(db.K.Utfilsti, Måned, Navn(2001) + ".zip"));
             var innhold = zip[Navn(2001) + ".xml"];
+            Assert.Equal(EncryptionAlgorithm.WinZipAes256, innhold.Encryption);
             Assert.Throws<BadPasswordException>(() => innhold.Extract(Stream.Null));
             var ms = new MemoryStream();
             innhold.ExtractWithPassword(ms, "Hemmelig-883");
