@@ -1312,14 +1312,18 @@ namespace ObvoNex
             System.Xml.XmlReader obj_XmlReader = (System.Xml.XmlReader)sender;
 
             // Before the Melding element is seen, every event belongs to the header (MsgHead).
-            // Such events are dropped unless the event is for the Melding element itself.
+            // Such events are dropped unless the event is for the Melding element itself or one
+            // of its attributes; for an attribute the reader steps to the owning element and back.
             if (!innholdsmeldingFunnet)
             {
+                string feilAttributt = reader.NodeType == XmlNodeType.Attribute ? reader.Name : null;
+                if (feilAttributt != null) reader.MoveToElement();
                 if (reader.NodeType == XmlNodeType.Element && reader.Name == meldingsfilensNamespacePrefix + "Melding")
                 {
                     innholdsmeldingFunnet = true;
                 }
-                else
+                if (feilAttributt != null) reader.MoveToAttribute(feilAttributt);
+                if (!innholdsmeldingFunnet)
                 {
                     // Feil i hodemeldingen før innholdsmeldingen ignoreres
                     return;
@@ -1374,7 +1378,7 @@ namespace ObvoNex
                 } else { 
                     // The callback can fire before BehandleBRILATORMeldingsXmlNode has seen this
                     // element, so the context is set here as well. The error on an element can
-                    // then carry that element's own IDs.
+                    // then carry that element's own IDs. An error at an end tag keeps the context.
                     if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Objektholder")
                     {
                         //Hvis element er Objektholder:
@@ -1386,7 +1390,7 @@ namespace ObvoNex
 
                     // Pasient clears the whole context before setting the patient number, unlike
                     // Objektholder above, which only sets the number.
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Pasient")
+                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Pasient" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_pasientNr = null;
                         aktuell_henvisningsperiodeID = null;
@@ -1405,7 +1409,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisningsperiode")
+                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisningsperiode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_henvisningsperiodeID = null;
                         aktuell_henvisningsperiodeAnsienDato = null;
@@ -1428,7 +1432,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisning")
+                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisning" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_henvisningID = null;
                         aktuell_henvisningMottaksDato = null;
@@ -1471,7 +1475,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "PlanlagtEpisode")
+                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "PlanlagtEpisode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_planlagtEpisodeID = null;
                         aktuell_planlagtEpisodePlanlagtDatoTid = null;
@@ -1490,7 +1494,7 @@ namespace ObvoNex
                         catch { }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Episode")
+                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Episode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_episodeID = null;
                         aktuell_episodeInnDatoTid = null;

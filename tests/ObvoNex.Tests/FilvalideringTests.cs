@@ -73,12 +73,12 @@ namespace ObvoNex.Tests
                 <MsgHead xmlns="http://www.brilator.no/xmlstds/msghead">
                   <MsgInfo><Ukjent feil="1" /></MsgInfo>
                   <Document><RefDoc><Content>
-                    <Melding versjon="53.1.2" xmlns="http://www.brilator.no/xmlstds/53_1_2_ord" uttakDato="2019-01-15" fraDatoPeriode="2018-12-01" tilDatoPeriode="2018-12-31">
+                    <Melding versjon="53.1.2" xmlns="http://www.brilator.no/xmlstds/53_1_2_ord" uttakDato="2019-01-15" fraDatoPeriode="2018-12-01" tilDatoPeriode="31.12.2018">
                       <Institusjon institusjonID="974589095">
                         <Objektholder pasientNr="7"><Pasient pasientNr="7" kjonn="1" />
                           <Henvisningsperiode henvisningsperiodeID="HP7" ansienDato="2018-10-01">
                             <Henvisning henvID="H7" mottaksDato="2018-10-02" henvType="1">
-                              <PlanlagtEpisode planlagtID="PE7" planlagtDatoTid="2018-12-01T08:00:00" omsorgsniva="1" />
+                              <PlanlagtEpisode planlagtID="PE7" planlagtDatoTid="2018-12-01T08:00:00" omsorgsniva="1"></PlanlagtEpisode>
                               <Episode episodeID="E7" innDatoTid="2018-12-02T08:00:00" omsorgsniva="5" />
                             </Henvisning>
                           </Henvisningsperiode>
@@ -94,8 +94,11 @@ namespace ObvoNex.Tests
             Assert.Contains("Meldingsfilen har hodemelding", k.Utskrift);
             var resultat = XDocument.Load(Path.Combine(k.Utfilsti, "VAL__hode.xml"));
             Assert.Equal("1", (string)resultat.Root.Element(R + "metadata").Attribute("antallValideringsfeilIgnorert_ihhtOvrigeParameterSettinger"));
+            // Feilen i Meldings eget attributt hører til innholdsmeldingen og tas med
             var f = Feilmeldinger(resultat);
-            Assert.Equal("Episode.episodeID='E7'", (string)Assert.Single(f).Attribute("kjennetegn"));
+            Assert.Equal(new[] { "Melding", "Episode" }, f.Select(e => (string)e.Attribute("xmlElement")));
+            Assert.Contains("tilDatoPeriode", (string)f[0].Attribute("melding"));
+            Assert.Equal("Episode.episodeID='E7'", (string)f[1].Attribute("kjennetegn"));
         }
 
         [Fact]
