@@ -919,6 +919,8 @@ namespace ObvoNex
                         // A progress dot for every 250,000 elements read.
                         if (antallXmlElementerLest % 250000 == 0) Console.Write(".");
                     }
+                    // Slutten på Melding avslutter innholdsmeldingen:
+                    else if (reader.NodeType == XmlNodeType.EndElement) BehandleBRILATORMeldingsXmlNode(reader);
                 }
                 
                 Console.WriteLine();

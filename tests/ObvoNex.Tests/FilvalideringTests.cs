@@ -86,6 +86,7 @@ namespace ObvoNex.Tests
                       </Institusjon>
                     </Melding>
                   </Content></RefDoc></Document>
+                  <Document><RefDoc><MimeType V="text/plain" /></RefDoc></Document>
                   <Signature><SignedInfo feil="x" /></Signature>
                 </MsgHead>
                 """);
