@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObvoNex.Tests
 {
-    /// <summary>Jobbene J1 og J2: programmet startet uten parametre og med en meldingsfil.</summary>
+    /// <summary>Programmet startet uten parametre og med en meldingsfil.</summary>
     public class FilvalideringTests
     {
         static readonly XNamespace R = "http://www.brilator.no/xmlstds/brilatorMelding_skjemavalideringResultat_1.1.xsd";

@@ -9,7 +9,7 @@ using Xunit;
 namespace ObvoNex.Tests
 {
     /// <summary>
-    /// Jobbene J3 til J6: programmet startet med en forsendelseId mot SQL Server-stand-in-en.
+    /// Programmet startet med en forsendelseId mot SQL Server-stand-in-en.
     /// Eksempelmeldingen har tre feil (to som ikke er kodeverdifeil) og tekniske kontakter i filen.
     /// </summary>
     public class InnsendingTests
