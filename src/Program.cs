@@ -856,11 +856,11 @@ namespace ObvoNex
                 Console.WriteLine("- INFO: Beregnet xsdLocationString: \"" + strXmlSkjemaAKA_XsdFilePath + "\" ....");
 
                 // Sett opp XmlSchemaSet med xsd-skjemaet som skal brukes for dokumentet:
-                XmlSchemaSet XmlSchemaSettings = new XmlSchemaSet();
+                XmlSchemaSet xmlSchemaSet = new XmlSchemaSet();
                 // The schema is registered under the namespace declared in the file itself. A file
                 // whose elements use another namespace therefore gets no validation against this
                 // XSD.
-                XmlSchemaSettings.Add(meldingsfilensNamespaceAngivelse, strXmlSkjemaAKA_XsdFilePath);
+                xmlSchemaSet.Add(meldingsfilensNamespaceAngivelse, strXmlSkjemaAKA_XsdFilePath);
 
                 // http://msdn.microsoft.com/en-us/library/system.xml.xmlreader_members(v=vs.110).aspx
                 // When you create an XmlReader object, you can modify its behavior by using the 
@@ -870,7 +870,7 @@ namespace ObvoNex
                 XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 
                 xmlReaderSettings.ValidationType = ValidationType.Schema;
-                xmlReaderSettings.Schemas = XmlSchemaSettings;
+                xmlReaderSettings.Schemas = xmlSchemaSet;
                 // Warnings are also raised. ValidationCallBack counts them separately from errors,
                 // and they do not make the file invalid.
                 xmlReaderSettings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
@@ -1339,32 +1339,32 @@ namespace ObvoNex
             { 
                 // Finne elementet som valideringsfeilen gjelder:
                 // ---------------------------------------------------------------------
-                string DEBUG_AttributtverdiaKjennetegnPaaValideringsfeilendeElement = "";
-                string DEBUG_sisteAktuelleElementnavn = "";
+                string attributtnavnPaaValideringsfeilendeElement = "";
+                string sisteAktuelleElementnavn = "";
                 // For an error on an attribute, the reader steps to the owning element to read its
                 // name and then back to the attribute. That keeps the reader where validation left
                 // it.
                 switch (obj_XmlReader.NodeType)
                 {
                     case XmlNodeType.Attribute:
-                        DEBUG_AttributtverdiaKjennetegnPaaValideringsfeilendeElement = obj_XmlReader.Name;
+                        attributtnavnPaaValideringsfeilendeElement = obj_XmlReader.Name;
                         obj_XmlReader.MoveToElement();
-                        DEBUG_sisteAktuelleElementnavn = obj_XmlReader.Name;
+                        sisteAktuelleElementnavn = obj_XmlReader.Name;
                         // Gå tilbake til attributtet:
-                        obj_XmlReader.MoveToAttribute(DEBUG_AttributtverdiaKjennetegnPaaValideringsfeilendeElement);
+                        obj_XmlReader.MoveToAttribute(attributtnavnPaaValideringsfeilendeElement);
                         break;
                     case XmlNodeType.Element:
-                        DEBUG_sisteAktuelleElementnavn = obj_XmlReader.Name;
+                        sisteAktuelleElementnavn = obj_XmlReader.Name;
                         break;
                     case XmlNodeType.EndElement:
-                        DEBUG_sisteAktuelleElementnavn = obj_XmlReader.Name;
+                        sisteAktuelleElementnavn = obj_XmlReader.Name;
                         break;
                 }
-                newValidationError.xmlElement = DEBUG_sisteAktuelleElementnavn;
+                newValidationError.xmlElement = sisteAktuelleElementnavn;
 
                 if (visValideringsfeilTilKonsoll)
                 {
-                    Console.WriteLine("   Element: {0}", DEBUG_sisteAktuelleElementnavn);
+                    Console.WriteLine("   Element: {0}", sisteAktuelleElementnavn);
                 }
 
                 // -----------------------------------------------------------
@@ -1381,7 +1381,7 @@ namespace ObvoNex
                     // The callback can fire before BehandleBRILATORMeldingsXmlNode has seen this
                     // element, so the context is set here as well. The error on an element can
                     // then carry that element's own IDs. An error at an end tag keeps the context.
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Objektholder")
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Objektholder")
                     {
                         //Hvis element er Objektholder:
                         if (obj_XmlReader.HasAttributes)
@@ -1392,7 +1392,7 @@ namespace ObvoNex
 
                     // Pasient clears the whole context before setting the patient number, unlike
                     // Objektholder above, which only sets the number.
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Pasient" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Pasient" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_pasientNr = null;
                         aktuell_henvisningsperiodeID = null;
@@ -1411,7 +1411,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisningsperiode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisningsperiode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_henvisningsperiodeID = null;
                         aktuell_henvisningsperiodeAnsienDato = null;
@@ -1434,7 +1434,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisning" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Henvisning" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_henvisningID = null;
                         aktuell_henvisningMottaksDato = null;
@@ -1458,7 +1458,7 @@ namespace ObvoNex
 
                     // These two years are kept only for this event. They are used only if the
                     // error is on the Utsettelse or IndividuellPlan element itself.
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Utsettelse")
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Utsettelse")
                     { 
                         if (obj_XmlReader.HasAttributes)
                         {
@@ -1468,7 +1468,7 @@ namespace ObvoNex
                             if (DateTime.TryParse(obj_XmlReader.GetAttribute("utsettDato"), out dTid)) datoUtsettelseAar = dTid.Year;
                         }
                     }
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "IndividuellPlan")
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "IndividuellPlan")
                     { 
                         if (obj_XmlReader.HasAttributes)
                         {
@@ -1477,7 +1477,7 @@ namespace ObvoNex
                         }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "PlanlagtEpisode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "PlanlagtEpisode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_planlagtEpisodeID = null;
                         aktuell_planlagtEpisodePlanlagtDatoTid = null;
@@ -1496,7 +1496,7 @@ namespace ObvoNex
                         catch { }
                     }
 
-                    if (DEBUG_sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Episode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
+                    if (sisteAktuelleElementnavn == meldingsfilensNamespacePrefix + "Episode" && obj_XmlReader.NodeType != XmlNodeType.EndElement)
                     {
                         aktuell_episodeID = null;
                         aktuell_episodeInnDatoTid = null;
@@ -1538,7 +1538,7 @@ namespace ObvoNex
                     // Adds the element's identifying attribute, for example
                     // "brilator:Episode.episodeID='123'". The context fields are filled only when this
                     // value is not null.
-                    sisteAktuelleElementForLogisktIdentifiserendeAttributt = FinnLogiskIdentifiserendeAttributtsVerdi(obj_XmlReader, DEBUG_sisteAktuelleElementnavn);
+                    sisteAktuelleElementForLogisktIdentifiserendeAttributt = FinnLogiskIdentifiserendeAttributtsVerdi(obj_XmlReader, sisteAktuelleElementnavn);
                     if (sisteAktuelleElementForLogisktIdentifiserendeAttributt != null)
                     {
                         // Double quotes are replaced because the CSV output puts this field inside
@@ -1579,17 +1579,17 @@ namespace ObvoNex
                         if (aktuell_planlagtEpisodePlanlagtDatoTid != null && aktuell_planlagtEpisodePlanlagtDatoTid.Length >= 4) int.TryParse(aktuell_planlagtEpisodePlanlagtDatoTid.Substring(0, 4), out datoPlanlagtAar);
                         if (aktuell_episodeUtDatoTid != null && aktuell_episodeUtDatoTid.Length >= 4) int.TryParse(aktuell_episodeUtDatoTid.Substring(0, 4), out datoEpisodeUtAar);
 
-                        if (DEBUG_sisteAktuelleElementnavn.EndsWith("IndividuellPlan") && datoIndividuellPlanAar > 0 && datoIndividuellPlanAar < codingSchemeGyldighetsAar)
+                        if (sisteAktuelleElementnavn.EndsWith("IndividuellPlan") && datoIndividuellPlanAar > 0 && datoIndividuellPlanAar < codingSchemeGyldighetsAar)
                         {
                             antallKodeverdiValideringsfeilIgnorert_dataAarFoerCodingSchemePeriode++;
                             return; // return from method
                         }
-                        if (DEBUG_sisteAktuelleElementnavn.EndsWith("Utsettelse") && datoUtsettelseAar > 0 && datoUtsettelseAar < codingSchemeGyldighetsAar)
+                        if (sisteAktuelleElementnavn.EndsWith("Utsettelse") && datoUtsettelseAar > 0 && datoUtsettelseAar < codingSchemeGyldighetsAar)
                         {
                             antallKodeverdiValideringsfeilIgnorert_dataAarFoerCodingSchemePeriode++;
                             return; // return from method
                         }
-                        if (DEBUG_sisteAktuelleElementnavn.EndsWith("PlanlagtEpisode") && datoPlanlagtAar > 0 && datoPlanlagtAar < codingSchemeGyldighetsAar)
+                        if (sisteAktuelleElementnavn.EndsWith("PlanlagtEpisode") && datoPlanlagtAar > 0 && datoPlanlagtAar < codingSchemeGyldighetsAar)
                         {
                             antallKodeverdiValideringsfeilIgnorert_dataAarFoerCodingSchemePeriode++;
                             return; // return from method
@@ -1623,7 +1623,7 @@ namespace ObvoNex
                     }
 
                     // For versjon 53.1.2 kan manglende Tjeneste-element i PlanlagtEpisode ignoreres når parameteren er satt til true
-                    if (param5312_ignorer_PlanlagtEpisodeManglendeTjenesteElement == "true" && meldingsfilensVersjonsAngivelse == "53.1.2" && DEBUG_sisteAktuelleElementnavn.EndsWith("PlanlagtEpisode") && aktuell_planlagtEpisodeID != null && aktuell_henvisningID != null && aktuell_episodeID == null && (exceptionMessageToLog.StartsWith("The element 'PlanlagtEpisode' in namespace 'http://www.brilator.no/xmlstds/53_1_2_ord' has incomplete content. List of possible elements expected: 'Tjeneste") || exceptionMessageToLog.StartsWith("The element 'PlanlagtEpisode' in namespace 'http://www.brilator.no/xmlstds/53_1_2' has incomplete content. List of possible elements expected: 'Tjeneste")))
+                    if (param5312_ignorer_PlanlagtEpisodeManglendeTjenesteElement == "true" && meldingsfilensVersjonsAngivelse == "53.1.2" && sisteAktuelleElementnavn.EndsWith("PlanlagtEpisode") && aktuell_planlagtEpisodeID != null && aktuell_henvisningID != null && aktuell_episodeID == null && (exceptionMessageToLog.StartsWith("The element 'PlanlagtEpisode' in namespace 'http://www.brilator.no/xmlstds/53_1_2_ord' has incomplete content. List of possible elements expected: 'Tjeneste") || exceptionMessageToLog.StartsWith("The element 'PlanlagtEpisode' in namespace 'http://www.brilator.no/xmlstds/53_1_2' has incomplete content. List of possible elements expected: 'Tjeneste")))
                     {
                         antallValideringsfeilIgnorert_ihhtOvrigeParameterSettinger++;
                         return; // return from method
@@ -2452,7 +2452,7 @@ namespace ObvoNex
         // -----------------------------------------------------------------------------------------------
         private static Boolean FinnMeldingsfilensVersjonOgNamespaceAngivelseMedMer(string filnavn, out string versjon, out string namespaceAngivelse, out string namespacePrefix, out Boolean harHodemelding)
         {
-            int found = 0;
+            int antallElementerLest = 0;
             string versjonAngivelse = null;
             string namespaceAngivelseStr = null;
             string namespacePrefixStr = null;
@@ -2472,12 +2472,12 @@ namespace ObvoNex
             // Reading stops at the first Melding that has attributes, or after 1,000 elements, so
             // large files are not read in full here. MsgHead and Content count only if they come
             // before Melding.
-            while (reader.Read() && found < 1000 && (versjonAngivelse == null && namespaceAngivelseStr == null))
+            while (reader.Read() && antallElementerLest < 1000 && (versjonAngivelse == null && namespaceAngivelseStr == null))
             {
                 // Lese på linje .. 
                 if (reader.NodeType == XmlNodeType.Element)
                 {
-                    found++;
+                    antallElementerLest++;
 
                     switch (reader.Name)
                     {
@@ -2547,7 +2547,7 @@ namespace ObvoNex
 
         private static string FinnMeldingsfilensTekniskeKontaktpersoner(string filnavn, string ønskedeKontaktpersontyper)
         {
-            int found = 0;
+            int antallElementerLest = 0;
             List<string> epostadresser = new List<string>();
             List<string> typelisteAaLete = ønskedeKontaktpersontyper.Split(';').ToList();
             typelisteAaLete.RemoveAll(item => String.IsNullOrWhiteSpace(item));
@@ -2555,12 +2555,12 @@ namespace ObvoNex
             Console.WriteLine("  INFO: Finner epost-adresser til meldingsfilens kontaktpersoner av typer {0} ...", ønskedeKontaktpersontyper);
             reader = XmlReader.Create(filnavn);
 
-            while (reader.Read() && found < 1000 )
+            while (reader.Read() && antallElementerLest < 1000 )
             {
                 // Lese på linje .. 
                 if (reader.NodeType == XmlNodeType.Element)
                 {
-                    found++;
+                    antallElementerLest++;
 
                     if (reader.Name== meldingsfilensNamespacePrefix + "Kontaktperson")
                     {
@@ -3001,19 +3001,18 @@ namespace ObvoNex
         private static String FinnLogiskIdentifiserendeAttributtsVerdi(XmlReader theSender, string elementnavnet)
         {
             string returnValue = null;
-            string attributtverdi = elementnavnet;
-            string shortAttributtverdi;
+            string kortElementnavn;
 
             // Fjerne prefix til elementnavnet hvis det er tilstede:
-            int tmpInt = attributtverdi.LastIndexOf(":");
+            int tmpInt = elementnavnet.LastIndexOf(":");
             // The prefix is removed only for the lookup. The returned text keeps the full element
             // name.
-            if (tmpInt == -1) shortAttributtverdi = attributtverdi; else shortAttributtverdi = attributtverdi.Substring(tmpInt + 1);
+            if (tmpInt == -1) kortElementnavn = elementnavnet; else kortElementnavn = elementnavnet.Substring(tmpInt + 1);
 
             // Finne attributtet som identifiserer det aktuelle elementet:
             string aktuellAttrNavn = null;
 
-            switch (shortAttributtverdi)
+            switch (kortElementnavn)
             {
                 // A
                 case "AmbJournal":
