@@ -184,7 +184,7 @@ namespace ObvoNex
         /// Only the exact lower-case string "true" turns this on. Any other value, including
         /// "True", leaves it off. The param* switches below follow the same rule.
         /// </summary>
-        private static Boolean visValideringsfeilTilKonsoll = (paramVisValideringsfeilTilKonsoll == "true") ? true : false;
+        private static Boolean visValideringsfeilTilKonsoll = paramVisValideringsfeilTilKonsoll == "true";
         private static string smsOutKatalog= ConfigurationManager.AppSettings["smsOutKatalog"];
         private static string smsHeader=ConfigurationManager.AppSettings["smsHeader"];
 
@@ -225,10 +225,10 @@ namespace ObvoNex
             else
             {
                 // Sjekke om første parameter er en forsendelse ID eller fullt filnavn med sti
-                NPRMODE = Int32.TryParse(args[0].ToString(), out inputParameterForsendelseId);
+                NPRMODE = Int32.TryParse(args[0], out inputParameterForsendelseId);
                 if (!NPRMODE)
                 {
-                    inputParameterFulltInnfilnavn = args[0].ToString();
+                    inputParameterFulltInnfilnavn = args[0];
 
                     // Ved kjøring med filnavn finnes ingen tilhørende databaserader
                     xmlValideringId = -1;
@@ -238,7 +238,7 @@ namespace ObvoNex
 
                 if (args.Length >= 2)
                 {
-                    string tmpStr = args[1].ToString();
+                    string tmpStr = args[1];
                     // The second argument is a debug switch if it contains "/D" in any case, for
                     // example "/debug". Otherwise it must be an existing directory, which replaces
                     // paramXmlUtfilSti from the config file.
@@ -248,7 +248,6 @@ namespace ObvoNex
                     }
                     else
                     {
-                        tmpStr = args[1].ToString();
                         if (Directory.Exists(tmpStr))
                         {
                             utfilsti = tmpStr;
@@ -265,8 +264,7 @@ namespace ObvoNex
                 // return through the message server and the immediate e-mail posting.
                 if (args.Length >= 3)
                 {
-                    string tmpStr2 = args[2].ToString();
-                    if (tmpStr2.ToUpper().Contains("/D"))
+                    if (args[2].ToUpper().Contains("/D"))
                     {
                         DEBUGMODE = true;
                     }
@@ -999,7 +997,7 @@ namespace ObvoNex
             }
             catch (Exception ex)
             {
-                string strStatusInfo = "OOPS, en feil oppsto: " + ex.Message.ToString() + Environment.NewLine;
+                string strStatusInfo = "OOPS, en feil oppsto: " + ex.Message + Environment.NewLine;
                 strStatusInfo += "Exception type: " + ex.GetType().ToString() + Environment.NewLine;
                 strStatusInfo += "Exception source: " + ex.Source + Environment.NewLine;
                 if (ex.InnerException != null) strStatusInfo += "Inner exception: " + ex.InnerException + Environment.NewLine;
@@ -1090,7 +1088,7 @@ namespace ObvoNex
                 // Sjekke om her ønsker å telle opp eller behandle element:
                 if (reader.Name == meldingsfilensNamespacePrefix + "Melding")
                 {
-                    Console.WriteLine("Melding-element funnet: " + reader.Name.ToString());
+                    Console.WriteLine("Melding-element funnet: " + reader.Name);
                     innholdsmeldingFunnet = true;
                     if (reader.HasAttributes)
                     {
@@ -1102,7 +1100,7 @@ namespace ObvoNex
                 }
                 else if (reader.Name == meldingsfilensNamespacePrefix + "Institusjon")
                 {
-                    Console.WriteLine("Institusjon-element funnet: " + reader.Name.ToString());
+                    Console.WriteLine("Institusjon-element funnet: " + reader.Name);
                     if (reader.HasAttributes)
                     {
                         Console.WriteLine("  InstitusjonID=" + reader.GetAttribute("institusjonID") + Environment.NewLine);
@@ -1534,11 +1532,10 @@ namespace ObvoNex
                     }
                     // -----------------------------------------------------------
 
-                    String sisteAktuelleElementForLogisktIdentifiserendeAttributt = null;
                     // Adds the element's identifying attribute, for example
                     // "brilator:Episode.episodeID='123'". The context fields are filled only when this
                     // value is not null.
-                    sisteAktuelleElementForLogisktIdentifiserendeAttributt = FinnLogiskIdentifiserendeAttributtsVerdi(obj_XmlReader, sisteAktuelleElementnavn);
+                    String sisteAktuelleElementForLogisktIdentifiserendeAttributt = FinnLogiskIdentifiserendeAttributtsVerdi(obj_XmlReader, sisteAktuelleElementnavn);
                     if (sisteAktuelleElementForLogisktIdentifiserendeAttributt != null)
                     {
                         // Double quotes are replaced because the CSV output puts this field inside
@@ -1689,8 +1686,7 @@ namespace ObvoNex
                     SqlDataReader rdr = cmd.ExecuteReader();
                     while (rdr.Read())
                     {
-                        string tmpStr = rdr["xmlValideringId"].ToString();
-                        Int32.TryParse(tmpStr, out xmlValideringId);
+                        Int32.TryParse(rdr["xmlValideringId"].ToString(), out xmlValideringId);
                     }
                 }
                 // Close conn
@@ -1753,7 +1749,7 @@ namespace ObvoNex
                 Console.WriteLine("- INFO: Antall valideringsfeil funnet: " + antallValideringsfeil.ToString());
                 // With no errors, no detail rows are written. Warnings alone are not stored as
                 // rows here.
-                if (antallValideringsfeil > 0 || antallValideringsfeil > 0)
+                if (antallValideringsfeil > 0)
                 {
                     // Lagre info om evnt valideringsfeil funnet i skjemavalideringsjobben i egen database-tabell:
                     Console.WriteLine("- INFO: Lagrer informasjon om valideringsfeil funnet til databasetabell Info.XmlValideringFeilmelding .. ({0})", DateTime.Now);
@@ -2101,7 +2097,7 @@ namespace ObvoNex
 
                 var xws = new XmlWriterSettings { Indent = true };
 
-                var writer = XmlWriter.Create((returnFil), xws);
+                var writer = XmlWriter.Create(returnFil, xws);
 
                 xctrans.Transform(xmlFil, writer);
                 writer.Close();
@@ -2258,7 +2254,7 @@ namespace ObvoNex
                 if ( NPRMODE )  // informasjon om forsendelsen som er valideringsobjektet
                 {
                     writer.WriteAttributeString("brilatorForsendelseId", inputParameterForsendelseId.ToString());
-                    writer.WriteAttributeString("forsteInstitusjonID", meldingsfil_forsteInstitusjonID.ToString());
+                    writer.WriteAttributeString("forsteInstitusjonID", meldingsfil_forsteInstitusjonID);
 
                     // If the text cannot be parsed, datoTid becomes DateTime.MinValue and the
                     // attribute reads "0001-01-01".
@@ -2272,9 +2268,9 @@ namespace ObvoNex
                     writer.WriteAttributeString("meldingFilOpprettetDatoTid", datoTid.ToString("yyyy-MM-ddTHH:mm:ss").Replace(".", ":"));
                 }
 
-                writer.WriteAttributeString("versjon", meldingsfilensVersjonsAngivelse.ToString());
+                writer.WriteAttributeString("versjon", meldingsfilensVersjonsAngivelse);
 
-                writer.WriteAttributeString("navneromAngivelse",meldingsfilensNamespaceAngivelse.ToString());
+                writer.WriteAttributeString("navneromAngivelse",meldingsfilensNamespaceAngivelse);
                 writer.WriteAttributeString("antallObjektholderElementer",antallObjektholderElementer.ToString());
                 writer.WriteAttributeString("antallPasientElementer",antallPasientElementer.ToString());
                 writer.WriteAttributeString("antallHenvisningsperiodeElementer",antallHenvisningsperiodeElementer.ToString());
@@ -2303,7 +2299,7 @@ namespace ObvoNex
                     writer.WriteAttributeString("linje", item.exceptionLineNumber.ToString());
                     writer.WriteAttributeString("posisjon", item.exceptionPositionNumber.ToString());
                     writer.WriteAttributeString("erKodeverdiRelatertFeil", item.erKodeverdiRelatertFeil.ToString().ToLower());
-                    writer.WriteAttributeString("attributtnavnForKodeVerdiRelatertFeilmelding", item.attributtnavnForKodeVerdiRelatertFeilmelding.ToString());
+                    writer.WriteAttributeString("attributtnavnForKodeVerdiRelatertFeilmelding", item.attributtnavnForKodeVerdiRelatertFeilmelding);
                     writer.WriteAttributeString("xmlValideringSeverity", item.exceptionSeverity);
                     writer.WriteAttributeString("xmlElement", item.xmlElement);
                     writer.WriteAttributeString("kjennetegn", item.kjennetegn);
@@ -2353,7 +2349,7 @@ namespace ObvoNex
                     if (item.henvisningMottaksDato != null && item.henvisningMottaksDato.Length >= 4) henvisningMottaksAar = item.henvisningMottaksDato.Substring(0, 4);
                     if (item.episodeUtDatoTid != null && item.episodeUtDatoTid.Length >= 4) episodeUtAar = item.episodeUtDatoTid.Substring(0, 4);
 
-                    string linje = item.exceptionLineNumber.ToString() + ";" + item.exceptionPositionNumber.ToString() + ";" + item.erKodeverdiRelatertFeil.ToString() + ";" + item.attributtnavnForKodeVerdiRelatertFeilmelding.ToString() + ";" + item.exceptionSeverity + ";" + item.xmlElement + ";\"" + item.kjennetegn + "\";\"" + item.elementStiInfo + "\";\"" + item.institusjonID + "\";\"" + item.pasientNr + "\";\"" + item.henvisningsperiodeID + "\";\" " + item.henvisningsperiodeAnsienDato + "\";" + henvisningsperiodeAnsienAar + ";\"" + item.henvisningID + "\";\" " + item.henvisningMottaksDato + "\";" + henvisningMottaksAar + ";\"" + item.planlagtEpisodeID + "\";\"" + item.episodeID + "\";\"" + item.episodeInnDatoTid + "\";\"" + item.episodeUtDatoTid + "\";" + episodeUtAar + ";\"" + item.exceptionMessage.Replace("\"", "'") + "\"";
+                    string linje = item.exceptionLineNumber.ToString() + ";" + item.exceptionPositionNumber.ToString() + ";" + item.erKodeverdiRelatertFeil.ToString() + ";" + item.attributtnavnForKodeVerdiRelatertFeilmelding + ";" + item.exceptionSeverity + ";" + item.xmlElement + ";\"" + item.kjennetegn + "\";\"" + item.elementStiInfo + "\";\"" + item.institusjonID + "\";\"" + item.pasientNr + "\";\"" + item.henvisningsperiodeID + "\";\" " + item.henvisningsperiodeAnsienDato + "\";" + henvisningsperiodeAnsienAar + ";\"" + item.henvisningID + "\";\" " + item.henvisningMottaksDato + "\";" + henvisningMottaksAar + ";\"" + item.planlagtEpisodeID + "\";\"" + item.episodeID + "\";\"" + item.episodeInnDatoTid + "\";\"" + item.episodeUtDatoTid + "\";" + episodeUtAar + ";\"" + item.exceptionMessage.Replace("\"", "'") + "\"";
 
                     outputFile.WriteLine(linje);
                 }
@@ -2444,7 +2440,7 @@ namespace ObvoNex
             // That text then appears in the file names and in the SMS.
             foretakNavn = !string.IsNullOrEmpty(fkNavn) ? fkNavn : ("institusjonId " + institusjonID);
 
-            if (found) return true; else return false;
+            return found;
             // -----------------------------------------------------------------------------------------------
         }
 
@@ -2574,9 +2570,8 @@ namespace ObvoNex
                                     // An address is taken only if it contains '@' and no comma.
                                     // Any exception from a missing attribute is swallowed and
                                     // skips the rest of that contact, including meldEpost2.
-                                    if (reader.GetAttribute("meldEpost1").ToString().Contains("@") && !reader.GetAttribute("meldEpost1").ToString().Contains(",")) {
-                                        string epostadresse1 = null;
-                                        epostadresse1 = reader.GetAttribute("meldEpost1");
+                                    if (reader.GetAttribute("meldEpost1").Contains("@") && !reader.GetAttribute("meldEpost1").Contains(",")) {
+                                        string epostadresse1 = reader.GetAttribute("meldEpost1");
                                         // Semicolons become commas and spaces are removed, so the
                                         // joined list stays one comma-separated string that
                                         // MailMessage.To.Add accepts.
@@ -2586,10 +2581,9 @@ namespace ObvoNex
                                         
                                     if (reader.GetAttribute("meldEpost2") != null)
                                     {
-                                        if (reader.GetAttribute("meldEpost2").ToString().Contains("@") && !reader.GetAttribute("meldEpost2").ToString().Contains(","))
+                                        if (reader.GetAttribute("meldEpost2").Contains("@") && !reader.GetAttribute("meldEpost2").Contains(","))
                                         {
-                                            string epostadresse2 = null;
-                                            epostadresse2 = reader.GetAttribute("meldEpost2");
+                                            string epostadresse2 = reader.GetAttribute("meldEpost2");
                                             epostadresse2 = epostadresse2.Replace(";", ",").Replace(" ", "");
                                             epostadresser.Add(epostadresse2);
                                         }
@@ -2789,12 +2783,6 @@ namespace ObvoNex
                     message.To.Add(meldingsfilensTekniskeKontaktpersoner);
 
                     message.Subject = "Resultat av skjemavalidering av mottatt BRILATOR-melding (institusjonID " + meldingsfil_forsteInstitusjonID + ", type '" + namespaceKortAngivelse + "', vår meldingsreferanse " + inputParameterForsendelseId.ToString() + ", Melding.lopenr " + meldingLopenr + ")";
-
-                    DateTime test_FraDatoPeriode;
-                    DateTime.TryParse(meldingsfil_fraDatoPeriode, out test_FraDatoPeriode);
-
-                    DateTime test_TilDatoPeriode;
-                    DateTime.TryParse(meldingsfil_tilDatoPeriode, out test_TilDatoPeriode);
 
                     message.IsBodyHtml = false;
                     message.Body = eposttekst;
