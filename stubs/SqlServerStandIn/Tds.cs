@@ -11,7 +11,7 @@ class Kol
     public string Navn = "";
     public byte Type;
     public int Len;
-    public byte Prec, Scale;
+    public byte Scale;
     public bool Null = true, Ident;
     public byte[] Koll;
     public bool Plp => Len == 0xFFFF && Type is 0xA5 or 0xA7 or 0xE7;
